@@ -205,9 +205,9 @@ public class ImageConverterService
     {
         var normalizedExtension = NormalizeExtension(extension);
 
-        if (normalizedExtension is ".heic" or ".heif")
+        if (normalizedExtension is ".heic" or ".heif" or ".ico")
         {
-            using var magick = new MagickImage(stream);
+            using var magick = normalizedExtension == ".ico" ? new MagickImage(stream, MagickFormat.Ico) : new MagickImage(stream);
 
             using var pngStream = new MemoryStream();
             magick.Write(pngStream, MagickFormat.Png);
