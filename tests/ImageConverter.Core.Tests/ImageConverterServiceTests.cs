@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using ImageConverter.Core;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -8,7 +7,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace ImageConverter.Core.Tests;
 
-public class ImageConverterServiceTests
+public class ImageConverterServiceTests : IDisposable
 {
     private const string Heic = "Data/tiny.heic"; // 16x8, made once with heif-enc
 
@@ -20,6 +19,8 @@ public class ImageConverterServiceTests
     {
         _service = new ImageConverterService(new LoggerConfiguration().WriteTo.Sink(new ListSink(_logged)).CreateLogger());
     }
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     // A 64x40 blue PNG with a red pixel at (0,0).
     private string MakePng(string name = "in.png")

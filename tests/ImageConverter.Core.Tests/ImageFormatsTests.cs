@@ -1,5 +1,3 @@
-using ImageConverter.Core;
-
 namespace ImageConverter.Core.Tests;
 
 public class ImageFormatsTests
