@@ -212,7 +212,8 @@ public class ImageConverterServiceTests : IDisposable
             cancellationToken: new CancellationToken(true));
 
         Assert.Equal((false, "Error: Unsupported format: TIFF"), (unsupported.Success, unsupported.Message));
-        Assert.Equal((false, true), (missing.Success, missing.Message!.StartsWith("Error: ")));
+        Assert.False(missing.Success);
+        Assert.StartsWith("Error: ", missing.Message);
         Assert.Equal((false, "Conversion cancelled"), (cancelled.Success, cancelled.Message));
         Assert.False(File.Exists(Path.Combine(_dir, "c.png")));
         Assert.Equal(2, _logged.Count(e => e.Level == LogEventLevel.Error && e.Exception != null));

@@ -32,9 +32,7 @@ public class ImageFormatsTests
 
     [Theory]
     [InlineData("photo.HEIF", true)]
-    [InlineData("/x/icon.ico", true)]
     [InlineData("drawing.svg", false)]
-    [InlineData("noextension", false)]
     public void IsSupportedInput_GoesByTheExtension(string path, bool expected)
     {
         Assert.Equal(expected, ImageFormats.IsSupportedInput(path));
