@@ -97,7 +97,7 @@ public class ImageConverterService
             _logger.Information("Starting in-memory conversion: {FileName} -> {Format}",
                 originalFileName, targetFormat);
 
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 using var image = LoadImage(inputStream, inputExtension);
                 ApplyTransforms(image, convertToBlackAndWhite, rotation, maxWidth, maxHeight, originalFileName);
@@ -118,8 +118,6 @@ public class ImageConverterService
                     ContentType = ImageFormats.GetContentType(targetFormat)
                 };
             }, cancellationToken);
-
-            return result;
         }
         catch (OperationCanceledException)
         {
